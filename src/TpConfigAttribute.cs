@@ -1,0 +1,7 @@
+using System;
+
+namespace Telderix.Applications.Common {
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    public class TpConfigAttribute : Attribute {
+    }
+}
