@@ -92,16 +92,12 @@ namespace Telderix.Applications.Common
             return new LatLon(latitude, longitude);
         }
 
-        private double toRad(double val)
+        private static double toRad(double val)
         {
             return val * (Math.PI / 180.0);
         }
 
-        /// <summary>
-        /// An instance method, unlike OSEastNorthToLatLon, because toRad is an instance method. The
-        /// constructor is private, so no instance can be created from outside this class.
-        /// </summary>
-        public NorthingsEastings LatLongToOSEastNorth(double latitude, double longitude)
+        public static NorthingsEastings LatLongToOSEastNorth(double latitude, double longitude)
         {
             // Convert latitude/longitude to radians
             latitude = toRad(latitude);

@@ -62,7 +62,6 @@ namespace Telderix.Applications.Common {
                 using (System.IO.MemoryStream received = new System.IO.MemoryStream()) {
                     totBytesRead = 0;
                     while (totBytesRead != hgLgth) {
-                        int bytesRead;
                         bytesRead = theStream.Read(chunk, 0, Math.Min(chunk.Length, hgLgth - totBytesRead));
                         // bytesRead is 0 when the client closes the connection.
                         if (bytesRead == 0) {

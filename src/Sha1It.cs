@@ -31,7 +31,7 @@ namespace Telderix.Applications.Common {
 
         public static string GetHashOfString(string text) {
             Byte[] textBytes = (new UTF8Encoding()).GetBytes(text);
-            return GetFomatedHashStringFromByteArray(textBytes);
+            return GetFomatedHashStringFromByteArray(SHA1.Create().ComputeHash(textBytes));
         }
         public static bool? IsContentEqual(string fileNameA, string fileNameB) {
             var hashA = GetHash(fileNameA);

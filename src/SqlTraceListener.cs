@@ -101,7 +101,7 @@ namespace Telderix.Applications.Common {
 
                     string[] parsed = message.Split(new char[] { ' ' }, 4);
 
-                    pf.TimeStamp = DateTime.Parse(parsed[0].Replace('-', ' '));
+                    pf.TimeStamp = DateTime.ParseExact(parsed[0], "dd/MM/yyyy-HH:mm:ss.ffff", System.Globalization.CultureInfo.InvariantCulture);
                     pf.ThreadId = int.Parse(parsed[1]);
                     pf.Caller = parsed[2];
                     pf.Message = parsed[3];

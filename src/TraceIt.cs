@@ -238,7 +238,7 @@ namespace Telderix.Applications.Common
             // The application name is the executable's file name up to its first dot, e.g.
             // "C:\\Apps\\Tool.Host.exe" gives "Tool".
             string[] args = Environment.GetCommandLineArgs();
-            args = args[0].Split('\\');
+            args = args[0].Split('\\', '/');
             args = args[args.Length - 1].Split('.');
             // assume that we can't create more than 1 TraceIt object per exe
             this.applicationName = args[0];

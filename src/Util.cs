@@ -356,7 +356,7 @@ namespace Telderix.Applications.Common
                 try
                 {
                     // Make sure the destination parent folders exist.
-                    Directory.CreateDirectory(target.FullName.Substring(0, target.FullName.LastIndexOf(@"\")));
+                    Directory.CreateDirectory(target.Parent.FullName);
                     // Directory.Move throws IOException when source and target are on different
                     // volumes, among other cases. That exception leads to the copy-then-delete
                     // path below, and any other exception counts as a failure.

@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using Telderix.Applications.Common;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Telderix.Applications.Common.Tests
+{
+    /// <summary>
+    /// Every test class belongs to this one collection; when the run ends, the fixture shuts down
+    /// the library's foreground worker threads so that the test host can exit.
+    /// </summary>
+    [CollectionDefinition("Library")]
+    public class LibraryCollection : ICollectionFixture<LibraryFixture>
+    {
+    }
+
+    public class LibraryFixture : IDisposable
+    {
+        public void Dispose()
+        {
+            EmailSender.Singleton.Shutdown();
+            XmlLogger.Singleton.Shutdown();
+            TraceIt.Singleton.Shutdown();
+        }
+
+        /// <summary>A new empty folder under the system's temporary folder.</summary>
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "tac-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+    }
+}
+
+namespace Telderix.Applications.Common.Tests
+{
+    /// <summary>
+    /// Runs a test's body in a new AppDomain, so that TraceIt's singleton and static settings
+    /// start afresh, as in a new process. Values go in and out with SetData/GetData.
+    /// </summary>
+    public static class Isolated
+    {
+        /// <summary>Runs body in a new domain, unloads it, and returns what body passed to SetResult.</summary>
+        public static object Run(CrossAppDomainDelegate body, params object[] args)
+        {
+            AppDomain domain = AppDomain.CreateDomain("Isolated" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                for (int i = 0; i < args.Length; i++)
+                {
+                    domain.SetData("arg" + i, args[i]);
+                }
+
+                domain.DoCallBack(body);
+                return domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        public static void SetResult(object value)
+        {
+            AppDomain.CurrentDomain.SetData("result", value);
+        }
+
+        public static T Arg<T>(int i)
+        {
+            return (T)AppDomain.CurrentDomain.GetData("arg" + i);
+        }
+
+        public static void WaitFor(Func<bool> condition)
+        {
+            DateTime until = DateTime.Now.AddSeconds(20);
+            while (!condition())
+            {
+                if (DateTime.Now > until)
+                {
+                    throw new TimeoutException("The condition was not met in time.");
+                }
+
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+    }
+}
