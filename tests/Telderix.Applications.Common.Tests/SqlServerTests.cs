@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.Linq;
+using Telderix.Applications.Common;
+using Xunit;
+
+namespace Telderix.Applications.Common.Tests
+{
+    /// <summary>The SQL Server jobs, against the stand-in that tests/run starts with src/Sql/ExternalFiles.sql.</summary>
+    [Collection("Library")]
+    public class SqlServerTests
+    {
+        private static readonly string ConnectionString = ConfigurationManager.ConnectionStrings["StandIn"].ConnectionString;
+
+        [Fact]
+        public void ExternalFilesRegisterAddsChecksUpdatesAndDeletes()
+        {
+            var db = new ExternalFilesDb(ConnectionString);
+            string path = @"C:\watched\" + Guid.NewGuid().ToString("N") + ".txt";
+            string token = HashIt.GetHashOfString("first");
+            string newToken = HashIt.GetHashOfString("second");
+
+            Assert.False(db.Exists(path));
+            Assert.True(db.AddExternalFile(path, @"C:\watched", token));
+            Assert.True(db.Exists(path));
+            Assert.False(db.HasFileChanged(path, token));
+            Assert.True(db.HasFileChanged(path, newToken));
+            Assert.True(db.UpdateExternalFile(path, newToken));
+            Assert.False(db.HasFileChanged(path, newToken));
+            Assert.True(db.DeleteExternalFilesEntry(path));
+            Assert.False(db.Exists(path));
+            Assert.False(db.DeleteExternalFilesEntry(path));
+        }
+
+        [Fact]
+        public void GetColumnDetailsDescribesTheRegistersColumns()
+        {
+            using (var schema = new GetTableSchemaDetails(ConnectionString))
+            {
+                Dictionary<string, ColumnDetails> columns = schema.GetColumnDetails("ExternalFiles");
+                Assert.Equal(new[] { "filenamepath", "monitoredlocation", "token" }, columns.Keys.ToArray());
+                Assert.Equal(SqlDbType.VarChar, columns["filenamepath"].DataType);
+                Assert.Equal(260, columns["monitoredlocation"].CharacterMaximumLength);
+                Assert.Equal(SqlDbType.Char, columns["token"].DataType);
+                Assert.Equal(32, columns["token"].CharacterMaximumLength);
+                Assert.False(columns["token"].IsNullable);
+            }
+        }
+
+        [Fact]
+        public void TraceToSqlCreatesTheTableAndWritesEachMessageAsARow()
+        {
+            string table = "Trace" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Isolated.Run(() =>
+            {
+                TraceIt.TraceToFile = false;
+                TraceIt.TraceToSql = true;
+                TraceIt.SqlTraceDbConnectionString = Isolated.Arg<string>(0);
+                TraceIt.SqlTraceTableName = Isolated.Arg<string>(1);
+                int seen = 0;
+                TraceIt.Singleton.TraceMessage += m => System.Threading.Interlocked.Increment(ref seen);
+                TraceIt.Singleton.LogWarn("first row");
+                TraceIt.Singleton.LogError("second row");
+                Isolated.WaitFor(() => seen == 2);
+                TraceIt.Singleton.Shutdown();
+            }, ConnectionString, table);
+
+            using (var connection = new SqlConnection(ConnectionString))
+            using (var command = new SqlCommand("SELECT TraceLevel, Caller, Message, TimeStamp FROM [" + table + "] ORDER BY Id", connection))
+            {
+                connection.Open();
+                var rows = new List<object[]>();
+                using (SqlDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        rows.Add(new object[] { reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetDateTime(3) });
+                    }
+                }
+
+                Assert.Equal(2, rows.Count);
+                Assert.Equal(new object[] { "Warning", "Error" }, rows.Select(r => r[0]));
+                Assert.Equal(new object[] { "first row", "second row" }, rows.Select(r => r[2]));
+                Assert.Contains("SqlServerTests", (string)rows[0][1]);
+                Assert.InRange((DateTime)rows[1][3], DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+            }
+        }
+
+        private class TestQueue : ExternalQueue<string>
+        {
+            public override bool InitialiseQueue() { return true; }
+            public override bool AddItemToQueue(string item) { return true; }
+            public override string GetItemFromQueue() { return null; }
+            public override int Count { get { return 0; } }
+            public override bool Clear() { return true; }
+        }
+
+        [Fact]
+        public void ExternalQueueConnectsRefusesAnEmptyConnectionStringAndDisconnects()
+        {
+            var queue = new TestQueue();
+            var connection = new SqlConnection();
+            Assert.False(queue.Connect("", connection));
+            Assert.True(queue.Connect(ConnectionString, connection));
+            Assert.Equal(ConnectionState.Open, connection.State);
+            Assert.True(queue.Connect(ConnectionString, connection));
+            Assert.True(queue.Disconnect(connection));
+            Assert.Equal(ConnectionState.Closed, connection.State);
+        }
+
+        [Fact]
+        public void AnUnknownProcedureRaises2812WhichIsLoggedOnceWithoutARetry()
+        {
+            SqlException error = null;
+            using (var connection = new SqlConnection(ConnectionString))
+            using (var command = new SqlCommand("NoSuchProcedure", connection) { CommandType = CommandType.StoredProcedure })
+            {
+                connection.Open();
+                error = Assert.Throws<SqlException>(() => command.ExecuteNonQuery());
+            }
+
+            Assert.Equal(2812, error.Number);
+
+            var logged = new List<string>();
+            TraceIt.TraceitDelegate handler = m => { lock (logged) { logged.Add(m.message); } };
+            TraceIt.Singleton.TraceMessage += handler;
+            try
+            {
+                var manager = new RetryManager();
+                manager.BeginAttempt();
+                Util.HandleSqlException(manager, error);
+                Assert.False(manager.ShouldAttempt());
+                TraceIt.Singleton.LogInfo("end of 2812");
+                Isolated.WaitFor(() => { lock (logged) { return logged.Contains("end of 2812"); } });
+            }
+            finally
+            {
+                TraceIt.Singleton.TraceMessage -= handler;
+            }
+
+            Assert.Single(logged, m => m.Contains("Number: 2812"));
+        }
+    }
+}
