@@ -46,7 +46,15 @@ namespace Telderix.Applications.Common.Tests
         /// <summary>Runs body in a new domain, unloads it, and returns what body passed to SetResult.</summary>
         public static object Run(CrossAppDomainDelegate body, params object[] args)
         {
-            AppDomain domain = AppDomain.CreateDomain("Isolated" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            return RunWithConfiguration(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, body, args);
+        }
+
+        /// <summary>As Run, with another configuration file for the new domain.</summary>
+        public static object RunWithConfiguration(string configurationFile, CrossAppDomainDelegate body, params object[] args)
+        {
+            AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
+            setup.ConfigurationFile = configurationFile;
+            AppDomain domain = AppDomain.CreateDomain("Isolated" + Guid.NewGuid().ToString("N"), null, setup);
             try
             {
                 for (int i = 0; i < args.Length; i++)
