@@ -46,6 +46,27 @@ namespace Telderix.Applications.Common.Tests
             public override bool IsValid() { return !string.IsNullOrEmpty(server); }
         }
 
+        private class Section : BaseConfigSection
+        {
+            public void Change(string name, object from, object to) { NotifyPropertyChanged(name, from, to); }
+
+            public override bool IsValid() { return true; }
+
+            public override Sdd ToSdd(string topic) { return new Sdd(Commands.PUBLISH, topic); }
+        }
+
+        [Fact]
+        public void BaseConfigSectionRecordsEachChangeAndRaisesPropertyChanged()
+        {
+            var section = new Section();
+            var changed = new List<string>();
+            section.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+            section.Change("Port", 80, null);
+            Assert.True(section.Modified);
+            Assert.Equal(new[] { "Port" }, changed);
+            Assert.EndsWith("changed Port from 80 to null", section.History[0]);
+        }
+
         [Fact]
         public void BaseConfigRecordsEachChangeAndRaisesPropertyChanged()
         {

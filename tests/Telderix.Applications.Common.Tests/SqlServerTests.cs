@@ -124,6 +124,7 @@ namespace Telderix.Applications.Common.Tests
             }
 
             Assert.Equal(2812, error.Number);
+            Assert.False(new RetryManager().WasDeadlockedOrTimeout(error));
 
             var logged = new List<string>();
             TraceIt.TraceitDelegate handler = m => { lock (logged) { logged.Add(m.message); } };
@@ -143,6 +144,40 @@ namespace Telderix.Applications.Common.Tests
             }
 
             Assert.Single(logged, m => m.Contains("Number: 2812"));
+        }
+
+        [Fact]
+        public void RetryManagerBacksOffDoublingItsIntervalUntilItsAttemptsAreUsed()
+        {
+            var manager = new RetryManager();
+            var logged = new List<string>();
+            TraceIt.TraceitDelegate handler = m => { lock (logged) { logged.Add(m.message); } };
+            TraceIt.Singleton.TraceMessage += handler;
+            try
+            {
+                for (int attempt = 1; attempt <= RetryManager.DEFAULT_RETRIES; attempt++)
+                {
+                    Assert.True(manager.ShouldAttempt());
+                    manager.BeginAttempt();
+                    manager.Backoff();
+                    Assert.Equal(RetryManager.MINIMUM_RETRY_INTERVAL << attempt, manager.RetryInterval);
+                }
+
+                Assert.False(manager.ShouldAttempt());
+                Isolated.WaitFor(() => { lock (logged) { return logged.Any(m => m.Contains("We attempted the operation 3 times without success.")); } });
+            }
+            finally
+            {
+                TraceIt.Singleton.TraceMessage -= handler;
+            }
+
+            // Without a back-off there is no second attempt.
+            var once = new RetryManager();
+            once.BeginAttempt();
+            Assert.False(once.ShouldAttempt());
+
+            // Attempts are cut so that the last back-off stays within 40 seconds.
+            Assert.Equal(8, new RetryManager(10, 100).MaxAttempts);
         }
     }
 }
