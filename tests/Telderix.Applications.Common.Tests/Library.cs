@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Telderix.Applications.Common;
 using Xunit;
 
@@ -23,6 +25,35 @@ namespace Telderix.Applications.Common.Tests
             EmailSender.Singleton.Shutdown();
             XmlLogger.Singleton.Shutdown();
             TraceIt.Singleton.Shutdown();
+        }
+
+        /// <summary>A loopback port that nothing listens on now.</summary>
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Runs action and returns what TraceIt traced meanwhile, up to a message that contains until.</summary>
+        public static List<string> Traced(Action action, string until)
+        {
+            var logged = new List<string>();
+            TraceIt.TraceitDelegate handler = m => { lock (logged) { logged.Add(m.message); } };
+            TraceIt.Singleton.TraceMessage += handler;
+            try
+            {
+                action();
+                Isolated.WaitFor(() => { lock (logged) { return logged.Any(m => m.Contains(until)); } });
+            }
+            finally
+            {
+                TraceIt.Singleton.TraceMessage -= handler;
+            }
+
+            return logged;
         }
 
         /// <summary>A new empty folder under the system's temporary folder.</summary>

@@ -25,15 +25,6 @@ namespace Telderix.Applications.Common.Tests
             return new[] { client, server };
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public void NetworkIOSendsLengthPrefixedMessages()
         {
@@ -96,7 +87,7 @@ namespace Telderix.Applications.Common.Tests
         [Fact]
         public void PubSubServesSnapshotsAndUpdatesToSubscribersUntilTheyUnsubscribe()
         {
-            int port = FreePort();
+            int port = LibraryFixture.FreePort();
             PubSubServer server = PubSubServer.Singleton;
             var handled = new AutoResetEvent(false);
             // The caller's part: route what clients send by command.

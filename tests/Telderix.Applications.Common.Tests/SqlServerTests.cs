@@ -126,23 +126,14 @@ namespace Telderix.Applications.Common.Tests
             Assert.Equal(2812, error.Number);
             Assert.False(new RetryManager().WasDeadlockedOrTimeout(error));
 
-            var logged = new List<string>();
-            TraceIt.TraceitDelegate handler = m => { lock (logged) { logged.Add(m.message); } };
-            TraceIt.Singleton.TraceMessage += handler;
-            try
+            var manager = new RetryManager();
+            List<string> logged = LibraryFixture.Traced(() =>
             {
-                var manager = new RetryManager();
                 manager.BeginAttempt();
                 Util.HandleSqlException(manager, error);
-                Assert.False(manager.ShouldAttempt());
                 TraceIt.Singleton.LogInfo("end of 2812");
-                Isolated.WaitFor(() => { lock (logged) { return logged.Contains("end of 2812"); } });
-            }
-            finally
-            {
-                TraceIt.Singleton.TraceMessage -= handler;
-            }
-
+            }, "end of 2812");
+            Assert.False(manager.ShouldAttempt());
             Assert.Single(logged, m => m.Contains("Number: 2812"));
         }
 
@@ -150,10 +141,7 @@ namespace Telderix.Applications.Common.Tests
         public void RetryManagerBacksOffDoublingItsIntervalUntilItsAttemptsAreUsed()
         {
             var manager = new RetryManager();
-            var logged = new List<string>();
-            TraceIt.TraceitDelegate handler = m => { lock (logged) { logged.Add(m.message); } };
-            TraceIt.Singleton.TraceMessage += handler;
-            try
+            LibraryFixture.Traced(() =>
             {
                 for (int attempt = 1; attempt <= RetryManager.DEFAULT_RETRIES; attempt++)
                 {
@@ -164,12 +152,7 @@ namespace Telderix.Applications.Common.Tests
                 }
 
                 Assert.False(manager.ShouldAttempt());
-                Isolated.WaitFor(() => { lock (logged) { return logged.Any(m => m.Contains("We attempted the operation 3 times without success.")); } });
-            }
-            finally
-            {
-                TraceIt.Singleton.TraceMessage -= handler;
-            }
+            }, "We attempted the operation 3 times without success.");
 
             // Without a back-off there is no second attempt.
             var once = new RetryManager();

@@ -72,19 +72,7 @@ namespace Telderix.Applications.Common.Tests
             Assert.Contains("<p>" + pid + "</p>", html);
             Assert.StartsWith("<div>", ReportEnvironment.ReportToXML());
 
-            var logged = new List<string>();
-            TraceIt.TraceitDelegate handler = m => { lock (logged) { logged.Add(m.message); } };
-            TraceIt.Singleton.TraceMessage += handler;
-            try
-            {
-                ReportEnvironment.ReportToLog();
-                Isolated.WaitFor(() => { lock (logged) { return logged.Any(m => m.Contains("Managed thread Id")); } });
-            }
-            finally
-            {
-                TraceIt.Singleton.TraceMessage -= handler;
-            }
-
+            List<string> logged = LibraryFixture.Traced(ReportEnvironment.ReportToLog, "Managed thread Id");
             Assert.Contains("*   " + pid, logged);
         }
     }

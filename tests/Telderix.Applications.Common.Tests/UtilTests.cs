@@ -90,10 +90,7 @@ namespace Telderix.Applications.Common.Tests
         public void GetFileFromUrlDownloadsAndKeepsAnExistingFile()
         {
             var listener = new HttpListener();
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = LibraryFixture.FreePort();
             listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
             listener.Start();
             var server = new Thread(() =>
