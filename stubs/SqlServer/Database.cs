@@ -332,7 +332,7 @@ namespace SqlServerStub
                             for (int i = 0; i < reader.FieldCount; i++)
                             {
                                 result.Columns.Add(reader.GetName(i));
-                                result.DeclaredTypes.Add(DeclaredType(reader, i));
+                                result.DeclaredTypes.Add(reader.GetDataTypeName(i));
                             }
 
                             while (reader.Read())
@@ -356,19 +356,6 @@ namespace SqlServerStub
             catch (SqliteException ex)
             {
                 throw new SqlServerError(StatementFailed, ex.Message);
-            }
-        }
-
-        /// <summary>The column's declared type; an expression has none.</summary>
-        private static string DeclaredType(SqliteDataReader reader, int i)
-        {
-            try
-            {
-                return reader.GetDataTypeName(i);
-            }
-            catch (InvalidOperationException)
-            {
-                return null;
             }
         }
     }

@@ -603,36 +603,26 @@ namespace SqlServerStub
 
         private enum ColumnKind { Int, BigInt, DateTime, Text, LongText }
 
-        /// <summary>A column's TDS type: from its declared type where it has one, else from its values.</summary>
+        /// <summary>
+        /// A column's TDS type from its declared type (for an expression, SQLite's type of its
+        /// value): integers as int, or bigint where a value needs it; dates as datetime; the rest
+        /// as nvarchar, or nvarchar(max) where a value is longer than 4,000 characters.
+        /// </summary>
         private static ColumnKind Kind(Result result, int column)
         {
             string declared = (result.DeclaredTypes[column] ?? "").ToLowerInvariant();
-            bool anyText = false, anyLong = false, anyLongText = false;
-            foreach (object[] row in result.Rows)
-            {
-                object value = row[column];
-                if (value is long number)
-                {
-                    anyLong |= number < int.MinValue || number > int.MaxValue;
-                }
-                else if (value != null)
-                {
-                    anyText = true;
-                    anyLongText |= Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture).Length * 2 > MaxShortBytes;
-                }
-            }
-
             if (declared.Contains("date"))
             {
                 return ColumnKind.DateTime;
             }
 
-            if (declared.Contains("int") || (!anyText && declared.Length == 0 && result.Rows.Exists(r => r[column] is long)))
+            if (declared.Contains("int"))
             {
-                return anyLong ? ColumnKind.BigInt : ColumnKind.Int;
+                return result.Rows.Exists(r => r[column] is long n && (n < int.MinValue || n > int.MaxValue)) ? ColumnKind.BigInt : ColumnKind.Int;
             }
 
-            return anyLongText ? ColumnKind.LongText : ColumnKind.Text;
+            return result.Rows.Exists(r => r[column] != null && Convert.ToString(r[column], System.Globalization.CultureInfo.InvariantCulture).Length * 2 > MaxShortBytes)
+                ? ColumnKind.LongText : ColumnKind.Text;
         }
 
         private void Value(ColumnKind kind, object value)
