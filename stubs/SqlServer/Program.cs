@@ -270,27 +270,22 @@ namespace SqlServerStub
             var writer = new TokenWriter();
             try
             {
-                List<Result> results;
-                if (procedure == null && procId == SpExecuteSql)
+                // sp_executesql sends the statement and the parameters' declarations before the
+                // values; a procedure called by name sends only the values.
+                var parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                for (int i = procedure == null ? 2 : 0; i < names.Count; i++)
                 {
-                    // sp_executesql: the statement, the parameters' declarations, then their values.
-                    var parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                    for (int i = 2; i < names.Count; i++)
-                    {
-                        parameters[names[i]] = values[i];
-                    }
-
-                    results = database.RunBatch((string)values[0], parameters);
+                    parameters[names[i]] = values[i];
                 }
-                else if (procedure != null)
-                {
-                    var parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                    for (int i = 0; i < names.Count; i++)
-                    {
-                        parameters[names[i]] = values[i];
-                    }
 
+                List<Result> results;
+                if (procedure != null)
+                {
                     results = database.RunProcedure(procedure, parameters);
+                }
+                else if (procId == SpExecuteSql)
+                {
+                    results = database.RunBatch((string)values[0], parameters);
                 }
                 else
                 {
