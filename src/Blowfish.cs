@@ -37,6 +37,7 @@ namespace Telderix.Applications.Common
         private const int MAX_BYTES = 56;
 
         private byte[] initVector = new byte[BLOCK_SIZE];
+        private byte[] loadedVector = new byte[BLOCK_SIZE];
 
         private uint[] P;
         private uint[,] S;
@@ -106,7 +107,7 @@ namespace Telderix.Applications.Common
 
             byte[] buf = new byte[256];
             for (int c = 0; c < key.Length; c++)
-                buf[c] = Convert.ToByte(key[c]);
+                buf[c] = (byte) key[c];
 
             CoreKeySetup(buf, key.Length);
             KeyInit = true;
@@ -159,10 +160,11 @@ namespace Telderix.Applications.Common
 
         private void LoadIVString(string IVString)
         {
-            Array.Clear(initVector, 0, initVector.Length - 1);
+            Array.Clear(initVector, 0, initVector.Length);
 
             for (int ctr = 0; ctr < IVString.Length; ctr++)
                 initVector[ctr & 7] ^= (byte) IVString[ctr];
+            Array.Copy(initVector, loadedVector, BLOCK_SIZE);
             IVInit = true;
         }
 
@@ -364,10 +366,11 @@ namespace Telderix.Applications.Common
         {
             int bytesRead;
             CheckKeys();
+            Array.Copy(loadedVector, initVector, BLOCK_SIZE);
 
             try
             {
-                using (var fsi = new FileStream(inputFileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                using (var fsi = new FileStream(inputFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     using (var fso = new FileStream(outputFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
                     {
@@ -408,10 +411,11 @@ namespace Telderix.Applications.Common
         {
             int bytesRead;
             CheckKeys();
+            Array.Copy(loadedVector, initVector, BLOCK_SIZE);
 
             try
             {
-                using (var fsi = new FileStream(inputFileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                using (var fsi = new FileStream(inputFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     using (var fso = new FileStream(outputFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
                     {

@@ -17,7 +17,7 @@ namespace Telderix.Applications.Common
             {
                 // FileMode.Open throws if the file is removed between the Exists check and the
                 // open.
-                using (Stream stream = new FileStream(fileName, FileMode.Open))
+                using (Stream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     hash = GetHash(stream);
                 }
@@ -32,9 +32,10 @@ namespace Telderix.Applications.Common
             // Length throws on streams that cannot seek.
             if (stream !=null && stream.Length > 0)
             {
-                MD5 md5 = MD5.Create();
-                byte[] hashBytes = md5.ComputeHash(stream);
-                hash = GetFomatedHashStringFromByteArray(hashBytes);
+                using (MD5 md5 = MD5.Create())
+                {
+                    hash = GetFomatedHashStringFromByteArray(md5.ComputeHash(stream));
+                }
             }
             return hash;
         }
@@ -44,9 +45,10 @@ namespace Telderix.Applications.Common
             string hash = null;
             if (data != null && data.Length > 0)
             {
-                MD5 md5 = MD5.Create();
-                byte[] hashBytes = md5.ComputeHash(data);
-                hash = GetFomatedHashStringFromByteArray(hashBytes);
+                using (MD5 md5 = MD5.Create())
+                {
+                    hash = GetFomatedHashStringFromByteArray(md5.ComputeHash(data));
+                }
             }
             return hash;
         }

@@ -9,7 +9,7 @@ namespace Telderix.Applications.Common {
             string hashOfTextFile = "";
 
             if (string.IsNullOrEmpty(fileName) == false && File.Exists(fileName)) {
-                using (Stream inputStream = new FileStream(fileName, FileMode.Open)) {
+                using (Stream inputStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
                     hashOfTextFile = GetHash(inputStream);
                 }
             }
@@ -21,9 +21,9 @@ namespace Telderix.Applications.Common {
             string hashOfInputStream = "";
 
             if (stream != null && stream.Length > 0) {
-                SHA1 sha1 = SHA1.Create();
-                byte[] hashBytes = sha1.ComputeHash(stream);
-                hashOfInputStream = GetFomatedHashStringFromByteArray(hashBytes);
+                using (SHA1 sha1 = SHA1.Create()) {
+                    hashOfInputStream = GetFomatedHashStringFromByteArray(sha1.ComputeHash(stream));
+                }
             }
 
             return hashOfInputStream;
@@ -31,7 +31,9 @@ namespace Telderix.Applications.Common {
 
         public static string GetHashOfString(string text) {
             Byte[] textBytes = (new UTF8Encoding()).GetBytes(text);
-            return GetFomatedHashStringFromByteArray(SHA1.Create().ComputeHash(textBytes));
+            using (SHA1 sha1 = SHA1.Create()) {
+                return GetFomatedHashStringFromByteArray(sha1.ComputeHash(textBytes));
+            }
         }
         public static bool? IsContentEqual(string fileNameA, string fileNameB) {
             var hashA = GetHash(fileNameA);

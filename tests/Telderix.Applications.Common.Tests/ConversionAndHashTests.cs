@@ -32,6 +32,12 @@ namespace Telderix.Applications.Common.Tests
             Assert.Equal(Sha1It.GetHashOfString("abc"), Sha1It.GetHash(a));
             Assert.Equal("900150983cd24fb0d6963f7d28e17f72", HashIt.GetHashOfString("abc"));
             Assert.Equal(HashIt.GetHashOfString("abc"), HashIt.GetHash(a));
+            // A file that another stream holds open for reading alone is still hashed.
+            using (new FileStream(a, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.Equal(HashIt.GetHashOfString("abc"), HashIt.GetHash(a));
+                Assert.Equal(Sha1It.GetHashOfString("abc"), Sha1It.GetHash(a));
+            }
 
             // Content equality: the same bytes are equal; other bytes, a missing file or an empty
             // stream are not.
