@@ -27,8 +27,8 @@ namespace Telderix.Applications.Common
 
 		/// <summary>
 		/// Characters with no mapping below are dropped silently rather than replaced. For example
-		/// "Café" becomes "Caf" because 233 has no branch. Null and empty input are returned
-		/// unchanged.
+		/// "Caf€" becomes "Caf" because the euro sign has no branch. Null and empty input are
+		/// returned unchanged.
 		/// </summary>
 		public static string UTF8ToASCII(this string text)
 		{
@@ -104,7 +104,7 @@ namespace Telderix.Applications.Common
 				}
 				else if (199 == c)
 				{
-					sb.Append('?');
+					sb.Append('C');
 				}
 				else if (200 <= c && c <= 203)
 				{
@@ -149,6 +149,14 @@ namespace Telderix.Applications.Common
 				else if (224 <= c && c <= 229)
 				{
 					sb.Append('a');
+				}
+				else if (231 == c)
+				{
+					sb.Append('c');
+				}
+				else if (232 <= c && c <= 235)
+				{
+					sb.Append('e');
 				}
 				else if (236 <= c && c <= 239)
 				{
@@ -462,16 +470,16 @@ namespace Telderix.Applications.Common
 		}
 
 		/// <summary>
-		/// Any exception, including an invalid pattern, is logged and ends the scan. The method
-		/// then returns the last result, which is false unless a match was found before the error.
+		/// Any exception, including an invalid pattern, is logged and that filter is skipped; the
+		/// scan goes on with the next filter.
 		/// </summary>
 		public static bool MatchesRegExFilter(this string inputString, IEnumerable list, bool ignoreCase = true)
 		{
 			bool isMatching = false;
 
-			try
+			foreach (string filter in list)
 			{
-				foreach (string filter in list)
+				try
 				{
 					if (!string.IsNullOrEmpty(filter.Trim()))
 					{
@@ -487,22 +495,22 @@ namespace Telderix.Applications.Common
 						if (isMatching) break;
 					}
 				}
-			}
-			catch (Exception ex)
-			{
-				//An error occurred matching the input against the filter. The most likely cause is an invalid filter format.
-				TraceIt.Singleton.LogError("Unexpected exception : {0}", ex);
+				catch (Exception ex)
+				{
+					//An error occurred matching the input against the filter. The most likely cause is an invalid filter format.
+					TraceIt.Singleton.LogError("Unexpected exception : {0}", ex);
+				}
 			}
 			return isMatching;
 		}
 
 		/// <summary>
-		/// C# masks an int shift count to its low 5 bits, so 32 acts as bit 0. Negative values are
-		/// also masked rather than rejected.
+		/// Bit numbers run from 0 to 31. Negative values are masked to their low 5 bits rather
+		/// than rejected.
 		/// </summary>
 		public static int SetBit(this int input, int bitNumber, bool setBit)
 		{
-			if (bitNumber > 32)
+			if (bitNumber > 31)
 			{
 				throw new ArgumentException("The bitNumber can't exceed the size of an int.", "bitNumber");
 			}

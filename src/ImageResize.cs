@@ -246,9 +246,8 @@ namespace Telderix.Applications.Common
                     //If the width is such that the image is cropped on the ends of the square, alter the size.
                     if(myWidth<bound1)
                     {
-                        double cropAmt = bound1-myWidth;
                         myWidth=bound1;
-                        myHeight = ((bound1+cropAmt)/image.Width) * image.Height;
+                        myHeight = (bound1/image.Width) * image.Height;
                     }
                 }
             }
@@ -303,8 +302,10 @@ namespace Telderix.Applications.Common
 
                 using (FileStream fs = new FileStream(imagePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    //Create the .net Image object.
-                    sourceImage = Image.FromStream(fs);
+                    //Create the .net Image object from a copy that stays open as long as the image.
+                    MemoryStream imageStream = new MemoryStream();
+                    fs.CopyTo(imageStream);
+                    sourceImage = Image.FromStream(imageStream);
 
                     TraceIt.Singleton.LogVerbose("Original image dimensions: Width {0}, Height {1}, File Name {2}", sourceImage.Size.Width, sourceImage.Size.Height, imagePath);
 
@@ -478,7 +479,7 @@ namespace Telderix.Applications.Common
         private Bitmap destImage;
         private Graphics graphics;
         private InterpolationMode interpolation;
-        private long qualityLevel;
+        private long qualityLevel = 75;
         private bool useAspect = true;
         private SmoothingMode smoothing = SmoothingMode.HighSpeed;
 

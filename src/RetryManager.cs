@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
@@ -181,16 +182,16 @@ namespace Telderix.Applications.Common
         {
             /// Check that the backoff will not exceed the maximum allowed retry interval.
             /// If it will then reduce the backoff interval or max attempts until the criterion is met.
-            while ((this.RetryInterval << this.MaxAttempts) > MAXIMUM_RETRY_INTERVAL)
+            while (this.retryInterval * Math.Pow(2, this.maxAttempts) > MAXIMUM_RETRY_INTERVAL)
             {
-                if (this.RetryInterval > MINIMUM_RETRY_INTERVAL)
+                if (this.retryInterval > MINIMUM_RETRY_INTERVAL)
                 {
                     // Reduce the backoff interval by one millisecond.
-                    this.RetryInterval--;
+                    this.retryInterval--;
                 }
                 else
                 {
-                    this.MaxAttempts--;
+                    this.maxAttempts--;
                 }
             }
         }   

@@ -134,6 +134,11 @@ namespace Telderix.Applications.Common
                 {
                     if (schemaFileNamePaths.Count > 0)
                     {
+                        this.validationSettings.ConformanceLevel = this.ConformanceLevel;
+                        this.validationSettings.IgnoreComments = this.IgnoreComments;
+                        this.validationSettings.IgnoreWhitespace = this.IgnoreWhitespace;
+                        this.validationSettings.ValidationType = this.ValidationType;
+                        this.validationSettings.ValidationFlags = this.XmlSchemaValidationFlags;
                         using (XmlReader validatingReader = XmlReader.Create(TransformedXmlFileNamePath, this.validationSettings))
                         {
                             // The document is only read for its validation side effects; the count
@@ -265,7 +270,7 @@ namespace Telderix.Applications.Common
             this.UseTraceIt = true;
             this.EnableXsltDebug = false;
             // Each assignment sets the public property and the reader settings together; later
-            // changes to the public properties do not reach the reader settings.
+            // changes to the public properties reach the reader settings when validation starts.
             this.validationSettings.ConformanceLevel = this.ConformanceLevel = ConformanceLevel.Document;
             this.validationSettings.IgnoreComments = this.IgnoreComments = true;
             this.validationSettings.IgnoreWhitespace = this.IgnoreWhitespace = true;

@@ -15,7 +15,7 @@ namespace Telderix.Applications.Common.Tests
             Assert.Equal("hello big", "hello big world".TrimToLastWord(10));
             Assert.Equal("abcdefgh", "abcdefghij".TrimToLastWord(8));
             Assert.Equal("short", "short".TrimToLastWord(0));
-            Assert.Equal("Caf!", "Caf\u00e9\u00a1".UTF8ToASCII());
+            Assert.Equal("Cafe!", "Caf\u00e9\u00a1".UTF8ToASCII());
             Assert.Equal("a\u00a3\tb", "a\u00a3\u0001\tb".UTF8ToASCII());
             Assert.Equal("eA<>\r\n", "\u0082\u008e\u00ae\u00af\t\r\n".ConvertToStandardAscii());
             Assert.Equal("eA", "\u0082\u008e\r\n".ConvertToStandardAscii(false));

@@ -90,7 +90,32 @@ namespace Telderix.Applications.Common.Tests
                 resize.Height = 50;
                 resize.ResizedImage();
                 Assert.Equal(new[] { 40, 20 }, new[] { resize.DestImage.Width, resize.DestImage.Height });
+
+                // Both sizes set: the image fills the box's width and keeps its aspect.
+                resize.UsePercentages = false;
+                resize.Width = 60;
+                resize.Height = 20;
+                resize.ResizedImage();
+                Assert.Equal(new[] { 60, 30 }, new[] { resize.DestImage.Width, resize.DestImage.Height });
             }
+
+            // Without a quality level a JPEG is saved at 75, not at 0.
+            string[] saved = new[] { 75L, -1L }.Select(quality =>
+            {
+                using (var resize = new ImageResize { FileNamePath = jpeg, Width = 20 })
+                {
+                    if (quality >= 0)
+                    {
+                        resize.QualityLevel = quality;
+                    }
+
+                    resize.ResizedImage();
+                    string path = Path.Combine(folder, "quality" + quality + ".jpg");
+                    resize.SaveOptimisedImage(path);
+                    return path;
+                }
+            }).ToArray();
+            Assert.Equal(File.ReadAllBytes(saved[0]), File.ReadAllBytes(saved[1]));
 
             using (var bitmap = new Bitmap(jpeg))
             {

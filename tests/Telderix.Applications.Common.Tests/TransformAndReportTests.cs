@@ -50,6 +50,10 @@ namespace Telderix.Applications.Common.Tests
             Assert.False(transform.ValidateAgainstSchemas(out error));
             Assert.Equal(1, transform.Errors);
             Assert.StartsWith("Line: 1, Position: ", error);
+            // A validation type set after construction is used: with none, the same file passes.
+            transform.ValidationType = System.Xml.ValidationType.None;
+            Assert.True(transform.ValidateAgainstSchemas(out error));
+            transform.ValidationType = System.Xml.ValidationType.Schema;
 
             // A broken stylesheet fails, and the output of the failed run is removed.
             File.WriteAllText(xslt, "<xsl:stylesheet");
