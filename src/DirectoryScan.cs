@@ -12,8 +12,7 @@ namespace Telderix.Applications.Common
     private System.Collections.Generic.IEnumerable<string> regExDirectoryNameFilters;
     private System.Threading.Thread directoryScanThread;
     /// <summary>
-    /// Totals are never reset, so a reused instance reports counts accumulated across all its
-    /// scans.
+    /// Totals are reset when a scan starts, so each EndOfScan reports that scan's counts.
     /// </summary>
     private int totalFilesFound = 0;
     private int totalFilesMatched = 0;
@@ -85,13 +84,11 @@ namespace Telderix.Applications.Common
     public bool ScanForMatchingFilesSynchronously(string directoryNamePath)
     {
       var started = true;
-      // Cleared before the busy check, so a call rejected because a scan is running also cancels a
-      // pending stop request.
-      stopScan = false;                                                                      // on startup make sure we aren't going to stop!
       // Returns false without scanning for a null or missing path or while another scan is in
       // progress.
       if (!scanInProgress && (directoryNamePath != null) && System.IO.Directory.Exists(directoryNamePath))
       {
+        stopScan = false;                                                                    // on startup make sure we aren't going to stop!
         scanInProgress = true;
         directoryName = directoryNamePath;
         ScanForMatchingFiles(directoryNamePath);
@@ -103,9 +100,9 @@ namespace Telderix.Applications.Common
     public bool ScanForMatchingFilesAsynchronously(string directoryNamePath)
     {
       var scanStarted = true;
-      stopScan = false;                                                                       // on startup make sure we aren't going to stop!
       if (!scanInProgress && (directoryNamePath != null) && System.IO.Directory.Exists(directoryNamePath))
       {
+        stopScan = false;                                                                     // on startup make sure we aren't going to stop!
         scanInProgress = true;
         directoryName = directoryNamePath;
         directoryScanThread = new System.Threading.Thread(ScanForMatchingFiles);            // kick off scan in a separate thread
@@ -122,6 +119,7 @@ namespace Telderix.Applications.Common
     private void ScanForMatchingFiles(object o)                                                             // created in case we need to start it from inside a thread
     {
       var directoryNamePath = o.ToString();
+      totalFilesFound = totalFilesMatched = totalDirectoriesFound = totalDirectoriesSkipped = totalErrors = 0;
       try
       {
         TraceIt.Singleton.LogInfo("Scanning {0}", directoryNamePath);

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Windows.Forms;
 
@@ -47,23 +48,39 @@ namespace Telderix.Applications.Common
         }
 
         /// <summary>
-        /// Get the list of files in a specified start path.
+        /// Get the list of files in a specified start path, one folder at a time; a folder that
+        /// cannot be read is skipped.
         /// </summary>
         /// <param name="sDir"></param>
         public virtual void DirSearch(string sDir)
         {
             if (filefound != null)
             {
-                foreach (string file in Directory.GetFiles(sDir, SearchFilter, SearchOption.AllDirectories))
+                try
                 {
-                    if (Stop)
-                        break;
+                    foreach (string file in Directory.EnumerateFiles(sDir, SearchFilter))
+                    {
+                        if (Stop)
+                            break;
 
-                    // Notify the client that we have found a file to operate on.
-                    filefound(file);
+                        // Notify the client that we have found a file to operate on.
+                        filefound(file);
 
-                    // Process pending messages so the caller doesn't go non-responsive.
-                    Application.DoEvents();
+                        // Process pending messages so the caller doesn't go non-responsive.
+                        Application.DoEvents();
+                    }
+
+                    foreach (string subDir in Directory.EnumerateDirectories(sDir))
+                    {
+                        if (Stop)
+                            break;
+
+                        DirSearch(subDir);
+                    }
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    TraceIt.Singleton.LogWarn("We are not authorized to access this directory: {0}", sDir);
                 }
             }
         }

@@ -442,6 +442,8 @@ namespace Telderix.Applications.Common
         {
             // Setting this first signals the worker thread to stop before its streams are closed.
             this.stopReading = true;
+            if (null != this.workerThread && Thread.CurrentThread != this.workerThread)
+                this.workerThread.Join();
 
             // dispose of any data file streams
             foreach (FileStream fileStream in this.dataFileStreams)
@@ -456,10 +458,11 @@ namespace Telderix.Applications.Common
                 string indexFileNamePath = this.indexWriteStream.Name;
 
                 // close the index read stream
-                this.indexReader.Close();
+                if (null != this.indexReadStream)
+                    this.indexReadStream.Close();
 
                 // close index write stream
-                this.indexWriter.Close();
+                this.indexWriteStream.Close();
 
                 // delete the index file
                 if (this.deleteIndexFileOnClose)
@@ -584,17 +587,20 @@ namespace Telderix.Applications.Common
                             bytesRead = dataFileStream.Read(buffer, readOffset, buffer.Length - readOffset);
                             readOffset += bytesRead;
                             bytesExpectedToRead -= bytesRead;
+                            // A file that shrank while it was read ends here.
+                            if (0 == bytesRead)
+                                bytesExpectedToRead = 0;
                             // Continuing here skips IndexBuffer until the buffer has filled. This
                             // keeps each buffer sequence number matched to exactly buffer.Length
                             // bytes of the file.
-                            if (!StopReading && 0 != bytesExpectedToRead && 0 != bytesRead && bytesRead < buffer.Length)
+                            if (!StopReading && 0 != bytesExpectedToRead && readOffset < buffer.Length)
                                 continue;
 
-                            readOffset = 0;
                             this.IndexBuffer(buffer, 
-                                index++, ref remainder, bytesRead,
+                                index++, ref remainder, readOffset,
                                 Convert.ToInt16(this.dataFileStreams.Count - 1), 
                                 (0==bytesExpectedToRead));
+                            readOffset = 0;
                         }
                     }
 
@@ -620,6 +626,8 @@ namespace Telderix.Applications.Common
                 Int16 streamIndex, bool lastblock)
         {
             int recordLength = remainder;
+            // Records become visible to the indexer only once they are flushed.
+            long recordsWritten = this.recordCount;
             // Records can span two reads, so a record's start lies before this buffer's first
             // byte. Example: a 100-byte buffer, the third read (sequence number 2) and 7 carried
             // bytes give an offset of 100 * 2 - 7 = 193. The offset is built from buffer.Length,
@@ -640,14 +648,18 @@ namespace Telderix.Applications.Common
                     {
                         // write the index record
                         WriteIndexRecord(streamIndex, recordOffset, recordLength);
-                        recordCount++;
+                        recordsWritten++;
                         recordOffset += recordLength;
                         recordLength = 0;
 
                         // Fires once every 100,000 records. The count is cumulative across all
                         // files.
-                        if (0 == recordCount % 100000)
+                        if (0 == recordsWritten % 100000)
+                        {
+                            this.indexWriter.Flush();
+                            this.recordCount = recordsWritten;
                             FireMoreRecordsAddedEvent(this.recordCount);
+                        }
                     }
 
                     // set up for the next line
@@ -670,7 +682,8 @@ namespace Telderix.Applications.Common
 
                 // write the index record
                 WriteIndexRecord(streamIndex, recordOffset, recordLength);
-                recordCount++;
+                recordsWritten++;
+                recordLength = 0;
             }
 
             // if we're not in the midst of bailing out, flush the writer to be safe
@@ -679,6 +692,7 @@ namespace Telderix.Applications.Common
                 // Flushing makes the new index records visible through the separate read stream,
                 // which the indexer may use while indexing continues.
                 this.indexWriter.Flush();
+                this.recordCount = recordsWritten;
             }
 
             // set remainder
@@ -727,7 +741,7 @@ namespace Telderix.Applications.Common
         private OffsetAndLength ReadIndexRecord(int index)
         {
             // find the record we're interested in
-            this.indexReadStream.Seek(index * INDEX_REC_SIZE, SeekOrigin.Begin);
+            this.indexReadStream.Seek((long)index * INDEX_REC_SIZE, SeekOrigin.Begin);
             byte[] indexRecord = this.indexReader.ReadBytes(INDEX_REC_SIZE);
 
             // get the binary values we stored
@@ -795,17 +809,17 @@ namespace Telderix.Applications.Common
 
         private void SortFilesToCacheByModifiedDate()
         {
-            SortedDictionary<DateTime, string> sortByDate =
-                new SortedDictionary<DateTime, string>();
+            SortedDictionary<Tuple<DateTime, int>, string> sortByDate =
+                new SortedDictionary<Tuple<DateTime, int>, string>();
 
             foreach (string fileNamePath in FileNamesCached)
             {
                 if (!string.IsNullOrEmpty(fileNamePath) && File.Exists(fileNamePath))
                 {
                     FileInfo fileinfo = new FileInfo(fileNamePath);
-                    // LastWriteTime is the sort key. Two files with the same timestamp make Add
-                    // throw, which ends indexing through the Error event.
-                    sortByDate.Add(fileinfo.LastWriteTime, fileNamePath);
+                    // LastWriteTime is the sort key. Files with the same timestamp keep their
+                    // order in the list.
+                    sortByDate.Add(Tuple.Create(fileinfo.LastWriteTime, sortByDate.Count), fileNamePath);
                 }
             }
 
@@ -813,7 +827,7 @@ namespace Telderix.Applications.Common
             // list object passed to the constructor.
             FileNamesCached.Clear();
 
-            foreach (KeyValuePair<DateTime, string> kvpair in sortByDate)
+            foreach (KeyValuePair<Tuple<DateTime, int>, string> kvpair in sortByDate)
             {
                 this.FileNamesCached.Add(kvpair.Value);
             }

@@ -212,9 +212,34 @@ namespace Telderix.Applications.Common
         /// </summary>
         public void WritePrivateProfileString(string section, string key, string value)
         {
-            // The section must already exist under this exact case, or KeyNotFoundException is
-            // thrown. Each write rewrites the whole file.
-            this.ini[section][key] = value;
+            // Section and key are found ignoring case, as the Get methods do; a new section is
+            // added. Each write rewrites the whole file.
+            string actualSection = section;
+            foreach (string s in this.ini.Keys)
+            {
+                if (section.ToLower() == s.ToLower())
+                {
+                    actualSection = s;
+                    break;
+                }
+            }
+
+            if (!this.ini.ContainsKey(actualSection))
+            {
+                this.ini[actualSection] = new Dictionary<string, string>();
+            }
+
+            string actualKey = key;
+            foreach (string k in this.ini[actualSection].Keys)
+            {
+                if (key.ToLower() == k.ToLower())
+                {
+                    actualKey = k;
+                    break;
+                }
+            }
+
+            this.ini[actualSection][actualKey] = value;
 
             SaveIniFileToDisk();
         }
@@ -259,9 +284,7 @@ namespace Telderix.Applications.Common
             // writing.
             using (FileStream fs = new FileStream(fileNamePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                // Code page 437 is used for reading, but SaveIniFileToDisk writes with
-                // StreamWriter's default UTF-8. Non-ASCII text can therefore change after a
-                // read-then-write cycle.
+                // Code page 437 is used for reading, and SaveIniFileToDisk writes with it too.
                 using (StreamReader reader = new StreamReader(fs, Encoding.GetEncoding(437)))
                 {
                     string line;
@@ -331,7 +354,7 @@ namespace Telderix.Applications.Common
             // lines that were skipped are not kept.
             using (FileStream fs = new FileStream(fileNamePath, FileMode.Truncate, FileAccess.Write, FileShare.Read))
             {
-                using (StreamWriter writer = new StreamWriter(fs))
+                using (StreamWriter writer = new StreamWriter(fs, Encoding.GetEncoding(437)))
                 {
                     foreach (string section in this.ini.Keys)
                     {

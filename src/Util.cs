@@ -66,7 +66,7 @@ namespace Telderix.Applications.Common
                     readLines.Add(string.Format("FileSystemAccessRule: {0}", acl.IdentityReference.Value));
                     readLines.Add(string.Format("AccessControlType: {0}", (acl.AccessControlType == AccessControlType.Allow) ? "Allow" : "Deny"));
                     // Identity check
-                    if ((acl.FileSystemRights & System.Security.AccessControl.FileSystemRights.Write) == 0)
+                    if ((acl.FileSystemRights & System.Security.AccessControl.FileSystemRights.Write) != 0)
                     {
                         if (acl.IdentityReference.Value.StartsWith("S-1-"))
                         {
@@ -169,6 +169,7 @@ namespace Telderix.Applications.Common
         public static bool TurnOffReadOnlyFlag(string directoryNamePath, bool recurse)
         {
             bool isOk = false;
+            bool subdirectoriesOk = true;
             try
             {
                 DirectoryInfo directoryInfo = new DirectoryInfo(directoryNamePath);
@@ -177,10 +178,10 @@ namespace Telderix.Applications.Common
                 directoryInfo.GetFiles().ForEach(file => file.Attributes = file.Attributes & ~FileAttributes.ReadOnly);
                 if (recurse)
                 {
-                    directoryInfo.GetDirectories().ForEach(d =>TurnOffReadOnlyFlag(d.FullName, true));
+                    directoryInfo.GetDirectories().ForEach(d => subdirectoriesOk &= TurnOffReadOnlyFlag(d.FullName, true));
                 }
 
-                isOk = true;
+                isOk = subdirectoriesOk;
             }
             catch (Exception ex)
             {
@@ -250,12 +251,16 @@ namespace Telderix.Applications.Common
 
             try
             {
-                // The copy is skipped, yet true is still returned, when the destination has no
-                // directory part or the folder cannot be created.
+                // The copy is skipped, and false returned, when the destination has no directory
+                // part or the folder cannot be created.
                 if (CreateDirectoryIfRequired(Path.GetDirectoryName(outputFileNamePath)))
                 {
                     File.Copy(inputFileNamePath, outputFileNamePath, overwrite);
                     TraceIt.Singleton.LogInfo("Copied file {0} to {1}", inputFileNamePath, outputFileNamePath);
+                }
+                else
+                {
+                    isOk = false;
                 }
             }
             catch (FileNotFoundException)
@@ -592,7 +597,7 @@ namespace Telderix.Applications.Common
 
             try
             {
-                size = (int)(new FileInfo(fileNamePath).Length);
+                size = checked((int)(new FileInfo(fileNamePath).Length));
             }
             catch (Exception ex)
             {
@@ -1095,7 +1100,7 @@ namespace Telderix.Applications.Common
 
                 // Success needs all three numbers to be positive. A break above leaves the failing
                 // value at zero or below, so it also gives false here.
-                if (null != agentPropertyId && firmId > 0 && branchId > 0 && dbType > 0)
+                if (!string.IsNullOrEmpty(agentPropertyId) && firmId > 0 && branchId > 0 && dbType > 0)
                 {
                     isSuccessful = true;
                 }

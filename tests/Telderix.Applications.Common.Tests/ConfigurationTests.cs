@@ -117,6 +117,20 @@ namespace Telderix.Applications.Common.Tests
             Assert.Equal(9090, reread.GetPrivateProfileInt("Server", "Port"));
             Assert.Equal("Value", reread.GetPrivateProfileString("Extra", "Key"));
 
+            // Writes find the section and key in any case, add a new section, and keep the file's
+            // code page, so text outside ASCII survives.
+            File.WriteAllBytes(file, new byte[] { (byte)'[', (byte)'A', (byte)']', 13, 10, (byte)'k', (byte)'=', (byte)'n', 0x82, 13, 10 });
+            ini = new IniFileProcessor(file);
+            ini.WritePrivateProfileString("a", "K", "2");
+            ini.WritePrivateProfileString("New", "x", "y");
+            reread = new IniFileProcessor(file);
+            Assert.Equal(new[] { "A", "New" }, reread.GetPrivateProfileSectionNames());
+            Assert.Equal(new[] { "k" }, reread.GetPrivateProfileSection("A").Keys);
+            Assert.Equal("2", reread.GetPrivateProfileString("A", "k"));
+            Assert.Equal("y", reread.GetPrivateProfileString("new", "X"));
+            ini.WritePrivateProfileString("A", "k", ini.GetPrivateProfileString("A", "k") + "\u00e9");
+            Assert.Contains((byte)0x82, File.ReadAllBytes(file));
+
             // Refused: another extension, a missing file, a duplicate key, a key before any section.
             Assert.Throws<Exception>(() => new IniFileProcessor(Path.ChangeExtension(file, ".txt")));
             Assert.Throws<Exception>(() => new IniFileProcessor(file + ".missing.ini"));

@@ -56,6 +56,9 @@ namespace Telderix.Applications.Common.Tests
             Assert.Equal(new[] { "a.txt", "c.TXT", "d.txt" }, totals.Matches.OrderBy(m => m, StringComparer.Ordinal));
             Assert.Equal(new[] { 4, 3, 3, 1, 0 }, new[] { totals.Found, totals.Matched, totals.Directories, totals.Skipped, totals.Errors });
             Assert.Equal(new[] { "SkipMe" }, skipped);
+            // A second scan on the same instance reports its own totals.
+            Assert.True(scan.ScanForMatchingFilesSynchronously(root));
+            Assert.Equal(new[] { 4, 3, 3, 1, 0 }, new[] { totals.Found, totals.Matched, totals.Directories, totals.Skipped, totals.Errors });
 
             // Not started: a missing folder or a null one.
             Assert.False(new DirectoryScan().ScanForMatchingFilesSynchronously(Path.Combine(root, "missing")));
@@ -148,6 +151,34 @@ namespace Telderix.Applications.Common.Tests
             }
 
             Assert.False(File.Exists(index));
+        }
+
+        [Fact]
+        public void FilesCacheKeepsFilesWithTheSameTimeAndLinesReadableAsTheyAreCounted()
+        {
+            string folder = LibraryFixture.NewFolder();
+            string first = Path.Combine(folder, "first.log");
+            string second = Path.Combine(folder, "second.log");
+            // The first file's last line has no line end; 100,000 lines follow in the second.
+            File.WriteAllText(first, "one\ntwo");
+            File.WriteAllText(second, string.Concat(Enumerable.Range(0, 100000).Select(i => i + "\n")));
+            DateTime when = DateTime.Now.AddHours(-1);
+            File.SetLastWriteTime(first, when);
+            File.SetLastWriteTime(second, when);
+
+            using (var cache = new FilesCache(new List<string> { first, second }))
+            {
+                var loaded = new ManualResetEvent(false);
+                string lastCounted = null;
+                cache.MoreRecordsAdded += count => lastCounted = cache[(int)count - 1];
+                cache.AllFilesLoaded += n => loaded.Set();
+                cache.PopulateTheCache();
+                Assert.True(loaded.WaitOne(20000));
+
+                Assert.Equal(100002, cache.RecordCount);
+                Assert.Equal(new[] { "one", "two", "0", "1" }, Enumerable.Range(0, 4).Select(cache.GetLine));
+                Assert.Equal("99997", lastCounted);
+            }
         }
     }
 }

@@ -28,6 +28,8 @@ namespace Telderix.Applications.Common.Tests
             Assert.True(Util.FilesHaveTheSameContenet(a, copied));
             Assert.False(Util.CopyFile(a, copied, false));
             Assert.False(Util.CopyFile(Path.Combine(folder, "missing.txt"), copied, true));
+            // A destination without a folder part is not copied, and says so.
+            Assert.False(Util.CopyFile(a, "a-copy.txt", false));
             Assert.False(Util.FilesHaveTheSameContenet(a, empty));
             Assert.Throws<ArgumentException>(() => Util.FilesHaveTheSameContenet(a, ""));
 
@@ -197,6 +199,9 @@ namespace Telderix.Applications.Common.Tests
             Assert.False(Util.GetRequiredMelnerexFields(request.Replace("branch=\"3\"", "branch=\"0\""), "Update", out propertyId, out firmId, out branchId, out dbType, out errorText, out systemId));
             Assert.Equal("'BranchId' is not set in the XML.", errorText);
             Assert.False(Util.GetRequiredMelnerexFields(request.Replace("agent=\"12\"", "agent=\"x\""), "Update", out propertyId, out firmId, out branchId, out dbType, out errorText, out systemId));
+            // A later property with an empty id fails, though an earlier one was complete.
+            Assert.False(Util.GetRequiredMelnerexFields(request.Replace("</Update>", "<property propertyid=\"\" /></Update>"), "Update", out propertyId, out firmId, out branchId, out dbType, out errorText, out systemId));
+            Assert.Equal("'PropertyId' is not set in the XML.", errorText);
         }
     }
 }
