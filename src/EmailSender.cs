@@ -25,6 +25,7 @@ namespace Telderix.Applications.Common
         private string redirectTo;
         private bool redirectAll = false;
         private bool startCalled;
+        private bool shutdownRequested;
 
         public static string MailServer
         {
@@ -99,6 +100,7 @@ namespace Telderix.Applications.Common
             // SendEmail drops every message until this flag is set, so Start must run before any
             // send.
             startCalled = true;
+            shutdownRequested = false;
             MailServer = mailServer;
 
             // Reset here so that a Start after Shutdown or Reconnect lets a new worker loop run.
@@ -114,9 +116,8 @@ namespace Telderix.Applications.Common
                 TraceIt.Singleton.LogWarn("Has already been called.");
             }
 
-            // Only one worker is ever created; after Shutdown the old thread's reference stays
-            // set, so a later Start does not start a new thread.
-            if (worker == null)
+            // One worker at a time; a Start after the worker has ended starts a new one.
+            if (worker == null || !worker.IsAlive)
             {
                 this.worker = new Thread(ProcessEmail);
                 this.worker.Name = "Email Sender Worker";
@@ -129,14 +130,16 @@ namespace Telderix.Applications.Common
             TraceIt.Singleton.LogInfo("Shutting down. {0} emails sent.",this.emailsSent);
             // Setting the event wakes the worker so it can see the flag and leave its loop instead
             // of waiting forever.
+            shutdownRequested = true;
             shutdown = true;
             this.emailsOnQueueEvent.Set();
             smtpClient = null;
         }
 
         /// <summary>
-        /// This runs on the worker thread. It sets shutdown, sleeps 10 seconds, then Start clears
-        /// shutdown again, so the same worker carries on with the requeued message.
+        /// This runs on the worker thread. It sets shutdown, sleeps 10 seconds, then, unless
+        /// Shutdown was called meanwhile, Start clears shutdown again, so the same worker carries
+        /// on with the requeued message.
         /// </summary>
         private void Reconnect()
         {
@@ -146,7 +149,10 @@ namespace Telderix.Applications.Common
             smtpClient = null;
             // 10000 ms is the 10-second pause before the client is rebuilt.
             Thread.Sleep(10000);
-            Start(MailServer);
+            if (!shutdownRequested)
+            {
+                Start(MailServer);
+            }
         }
 
         public void SendEmail(string subject, string message)
@@ -195,10 +201,10 @@ namespace Telderix.Applications.Common
                                 string subjectToSend = subject;
                                 if (redirectAll)
                                 {
-                                    // With redirection, each address is folded into the subject,
-                                    // e.g. "[a@x] Report". Only the first address's subject is
-                                    // used, because later addresses only go into the To list.
-                                    subjectToSend = string.Format("[{0}] {1}", toAddress, subject);
+                                    // With redirection, the intended addresses are folded into the
+                                    // subject, e.g. "[a@x; b@y] Report", and the message goes once
+                                    // to the redirect address.
+                                    subjectToSend = string.Format("[{0}] {1}", to, subject);
                                     toAddress = redirectTo;
                                 }
                                 // Line breaks in the subject cause an exception, replace them with a space to avoid this behaviour
@@ -213,7 +219,7 @@ namespace Telderix.Applications.Common
                                         email.AlternateViews.Add(altView);
                                     }
                                 }
-                                else
+                                else if (!redirectAll)
                                 {
                                     email.To.Add(toAddress);
                                 }
@@ -331,9 +337,10 @@ namespace Telderix.Applications.Common
                         email.Dispose();
 
                     }
-                    catch (SmtpFailedRecipientsException ex)
+                    catch (SmtpFailedRecipientException ex)
                     {
                         TraceIt.Singleton.LogWarn("We encountered an problem delivering email. Error code: {0} Description: {1}", ex.StatusCode, Util.ShowAllExceptions(ex, false));
+                        email.Dispose();
                     }
                     catch (SmtpException ex)
                     {
@@ -352,11 +359,21 @@ namespace Telderix.Applications.Common
                     catch (Exception ex)
                     {
                         TraceIt.Singleton.LogError("Encountered a problem. Description: {0}", Util.ShowAllExceptions(ex, false));
+                        if (email != null)
+                        {
+                            email.Dispose();
+                        }
                     }
                 }
-                // A message enqueued between the queue emptying and this Reset sets the event and
-                // then has it cleared, so it waits for the next send to wake the worker.
-                this.emailsOnQueueEvent.Reset();
+                // Reset under the queue lock, and only while the queue is empty, so a message
+                // enqueued meanwhile keeps the event set.
+                lock (this.emailQueue)
+                {
+                    if (this.emailQueue.Count == 0)
+                    {
+                        this.emailsOnQueueEvent.Reset();
+                    }
+                }
             }
             TraceIt.Singleton.LogInfo("Stop processing emails. There are {0} emails on the queue.", this.emailQueue.Count);
         }

@@ -115,6 +115,7 @@ namespace Telderix.Applications.Common
             catch (ArgumentException ae)
             {
                 TraceIt.Singleton.LogWarn(ae.Message);
+                theStream.Close();
             }
             catch (Exception e)
             {

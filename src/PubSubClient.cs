@@ -76,8 +76,8 @@ namespace Telderix.Applications.Common
             this.sddWriteQueueEvent.Set();
 
             // Abort stops the reader even if it is blocked in a socket read that the shutdown flag
-            // alone cannot break.
-            if (readSddThread != null)
+            // alone cannot break. The reader itself is not aborted, so it goes on to Dispose.
+            if (readSddThread != null && readSddThread != Thread.CurrentThread)
                 readSddThread.Abort();
 
             Dispose();
@@ -91,7 +91,7 @@ namespace Telderix.Applications.Common
                 this.hostName = hostName;
                 this.port = port;
                 // A TcpClient cannot reconnect after Dispose closes it; that case reaches the
-                // ObjectDisposedException branch and keeps the retry timer running.
+                // ObjectDisposedException branch, which starts no retry timer once disposed.
                 client.Connect(hostName, port);
                 SetUp(client);
                 // A success inside a retry callback stops and disposes the timer that raised it.
@@ -151,6 +151,7 @@ namespace Telderix.Applications.Common
             {
                 if (disposing)
                 {
+                    KillTheRetryTimer();
                     if (client != null)
                     {
                         if (client.Connected)
@@ -179,17 +180,20 @@ namespace Telderix.Applications.Common
         
         private void StartRetryTimer()
         {
-            // Only one timer is created. It repeats until a connect succeeds, so a failed retry
-            // keeps the existing timer.
+            // Only one timer is created. It fires once per failed attempt, so a slow connect never
+            // overlaps the next retry.
+            if (disposed)
+                return;
             if (connectionTimer == null)
             {
                 connectionTimer = new System.Timers.Timer();
                 connectionTimer.Elapsed += RetryConnection;
+                connectionTimer.AutoReset = false;
                 // The interval defaults to 0, and System.Timers.Timer rejects 0, so
                 // ConnectionRetryInterval must be set before the first connect can fail.
                 connectionTimer.Interval = ConnectionRetryInterval;
-                connectionTimer.Start();
             }
+            connectionTimer.Start();
         }
 
         private void ReportConnectionClosure(bool connectionClosed)
@@ -246,8 +250,7 @@ namespace Telderix.Applications.Common
                 else
                 {
                     ReportConnectionClosure(true);
-                    // Shutdown from the reader aborts this same thread, so nothing after this call
-                    // runs.
+                    // Shutdown from the reader sets the flag that ends this loop.
                     Shutdown();
                 }
             }

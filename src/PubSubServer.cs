@@ -213,6 +213,8 @@ namespace Telderix.Applications.Common
         {
             Sdd topicData;
 
+            // The subscription list is locked first, in the same order as Subscribe.
+            lock (this.subscriptionList)
             lock (this.topicDataCache)
             {
                 if (!this.topicDataCache.ContainsKey(sdd.Topic))

@@ -136,7 +136,7 @@ namespace Telderix.Applications.Common
                     }
 
                     writer.Flush();
-                    buffer = memoryStream.GetBuffer();
+                    buffer = memoryStream.ToArray();
                 }
             }
 
@@ -183,7 +183,7 @@ namespace Telderix.Applications.Common
                 soapFormatter.AssemblyFormat = FormatterAssemblyStyle.Simple;
 
                 soapFormatter.Serialize(memoryStream, sdd);
-                buffer = memoryStream.GetBuffer();
+                buffer = memoryStream.ToArray();
             }
 
             return buffer;

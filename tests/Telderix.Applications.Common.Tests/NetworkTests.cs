@@ -73,6 +73,7 @@ namespace Telderix.Applications.Common.Tests
             string soap = Encoding.UTF8.GetString(Sdd.ToSoapBuffer(sdd));
             Assert.Contains("SOAP-ENV:Envelope", soap);
             Assert.Contains("ServerStats", soap);
+            Assert.EndsWith(">", soap.TrimEnd(), StringComparison.Ordinal);
 
             TcpClient[] ends = Connection();
             Assert.True(new SddNetworkIO(ends[0].GetStream()).WriteSdd(sdd));
@@ -136,6 +137,31 @@ namespace Telderix.Applications.Common.Tests
                 subscriber.Shutdown();
                 server.Shutdown();
             }
+
+            // Publishing to new topics while others subscribe to new topics does not deadlock.
+            Thread[] busy = new ThreadStart[]
+            {
+                () => { for (int i = 0; i < 2000; i++) server.Publish(new Sdd(Commands.PUBLISH, "p" + i)); },
+                () => { for (int i = 0; i < 2000; i++) server.Subscribe(null, new Sdd(Commands.SUBSCRIBE, "s" + i)); },
+            }.Select(body => new Thread(body) { IsBackground = true }).ToArray();
+            busy.ForEach(t => t.Start());
+            Assert.True(busy.All(t => t.Join(20000)));
+        }
+
+        [Fact]
+        public void PubSubClientRetriesUntilItIsShutDown()
+        {
+            // Nothing listens: the client retries until it is shut down, and then no more.
+            int closures = 0;
+            var retrying = new PubSubClient { ConnectionRetryInterval = 50 };
+            retrying.ConnectionClosed += (c, closed) => Interlocked.Increment(ref closures);
+            Assert.False(retrying.ConnectToServer("127.0.0.1", LibraryFixture.FreePort()));
+            Isolated.WaitFor(() => closures > 2);
+            retrying.Shutdown();
+            Thread.Sleep(200);
+            int afterShutdown = closures;
+            Thread.Sleep(500);
+            Assert.Equal(afterShutdown, closures);
         }
     }
 }
