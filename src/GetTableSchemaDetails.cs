@@ -44,12 +44,12 @@ namespace Telderix.Applications.Common
 
         /// <summary>
         /// Returns column details keyed by lower-cased column name. The result is empty when the
-        /// procedure returns no rows, and it is also empty when a non-SQL exception is logged.
+        /// procedure returns no rows, and null when the details could not be read.
         /// </summary>
         public Dictionary<string, ColumnDetails> GetColumnDetails(string tableName)
         {
             // We use a Dictionary here, as we can use it to find the value (column name) quickly
-            Dictionary<string, ColumnDetails> tableData = new Dictionary<string, ColumnDetails>();
+            Dictionary<string, ColumnDetails> tableData = null;
 
             // Init
             RetryManager retry = new RetryManager();
@@ -60,8 +60,8 @@ namespace Telderix.Applications.Common
             {
                 retry.BeginAttempt();
 
-                // Rows added on a failed attempt stay in tableData. A retry that re-reads the same
-                // columns would then hit Dictionary.Add with a duplicate key.
+                // Each attempt starts with an empty result, so a retry re-reads every column.
+                tableData = new Dictionary<string, ColumnDetails>();
                 try
                 {
                     // Attempt to connect to the database
@@ -102,8 +102,7 @@ namespace Telderix.Applications.Common
                                         // other text, including "yes", maps to false.
                                         bool isNullable = dataReader["is_nullable"].ToString() == "YES" ? true : false;
                                         // An unmapped type name throws ArgumentException. The
-                                        // general catch below logs it, and the rows read so far
-                                        // are returned.
+                                        // general catch below logs it, and null is returned.
                                         SqlDbType dataType = GetDataType(dataReader["data_type"].ToString());
 
                                         int? characterMaximumLength = null;
@@ -129,15 +128,21 @@ namespace Telderix.Applications.Common
                             }
                         }
                     }
+                    else
+                    {
+                        tableData = null;
+                    }
                 }
                 catch (SqlException ex)
                 {
                     // Any other exception is logged but does not stop the loop. Whether another
                     // attempt runs depends only on the RetryManager.
+                    tableData = null;
                     Util.HandleSqlException(retry, ex);
                 }
                 catch (Exception ex)
                 {
+                    tableData = null;
                     TraceIt.Singleton.LogError("Encountered a problem. Description: {0}.", ex);
                 }
             }
@@ -210,6 +215,7 @@ namespace Telderix.Applications.Common
                         }
 
                     case "decimal":
+                    case "numeric":
                         {
                             return SqlDbType.Decimal;
                         }
@@ -305,6 +311,7 @@ namespace Telderix.Applications.Common
                         }
 
                     case "variant":
+                    case "sql_variant":
                         {
                             return SqlDbType.Variant;
                         }
@@ -317,7 +324,7 @@ namespace Telderix.Applications.Common
                     default:
                         {
                             // Names SQL Server reports but that are not listed here, such as
-                            // "numeric", "geography" or "sql_variant", land here and throw.
+                            // "geography", land here and throw.
                             throw new ArgumentException(String.Format("{0} is not a supported SqlDbType", dataTypeString), "dataTypeString");
                         }
                 }
@@ -363,8 +370,8 @@ namespace Telderix.Applications.Common
         /// </summary>
         private bool Connect()
         {
-            // Returns false instead of throwing. Open failures are logged here and reach the
-            // caller only as a skipped attempt.
+            // Returns false for a connection in the wrong state. A SQL error on open is logged
+            // and passed on, so the caller's retry rules apply to it.
             bool status = false;
 
             try
@@ -408,6 +415,7 @@ namespace Telderix.Applications.Common
             {
                 TraceIt.Singleton.LogError("A SQL error was detected. Description: {0}.", sqlEx.Message);
                 Util.LogSqlError(sqlEx);
+                throw;
             }
             catch (Exception ex)
             {

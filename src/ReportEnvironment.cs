@@ -24,10 +24,10 @@ namespace Telderix.Applications.Common
         private static readonly string clrVersion = Environment.Version.ToString();
 
         // These values keep changing.
-        private static string workingSetSize = "";
-        private static string now = "";
-        private static string processId = "";
-        private static string threadId = "";
+        [ThreadStatic] private static string workingSetSize;
+        [ThreadStatic] private static string now;
+        [ThreadStatic] private static string processId;
+        [ThreadStatic] private static string threadId;
 
 
         public static void ReportToLog()

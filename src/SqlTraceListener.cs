@@ -67,7 +67,7 @@ namespace Telderix.Applications.Common {
                             cmd.Parameters.Add(new SqlParameter("@Application", SqlDbType.VarChar)).Value = source;
                             cmd.Parameters.Add(new SqlParameter("@TraceLevel", SqlDbType.VarChar)).Value = eventType.ToString();
 
-                            ParsedFields pf = ParseMessage(message);
+                            ParsedFields pf = ParseMessage(message) ?? new ParsedFields { TimeStamp = DateTime.Now, ThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId, Caller = "", Message = message };
 
                             cmd.Parameters.Add(new SqlParameter("@TimeStamp", SqlDbType.DateTime)).Value = pf.TimeStamp;
                             cmd.Parameters.Add(new SqlParameter("@ThreadId", SqlDbType.Int)).Value = pf.ThreadId;

@@ -302,9 +302,10 @@ namespace Telderix.Applications.Common
         private void FireMessageEvent(TraceItMessage message)
         {
             // Raised on the worker thread, so handlers must not block or the queue backs up.
-            if (traceMessageHandlers != null)
+            TraceitDelegate handlers = traceMessageHandlers;
+            if (handlers != null)
             {
-                traceMessageHandlers(message);
+                handlers(message);
             }
         }
 
@@ -438,9 +439,9 @@ namespace Telderix.Applications.Common
                 traceFileName = BuildTraceFileName();
             }
 
-            // OpenOrCreate does not truncate, so a preset TraceFileName that exists is overwritten
-            // from its start; FileShare.Read lets viewers tail it.
-            fileStream = new FileStream(traceFileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
+            // Create truncates, so a preset TraceFileName that exists is overwritten whole;
+            // FileShare.Read lets viewers tail it.
+            fileStream = new FileStream(traceFileName, FileMode.Create, FileAccess.Write, FileShare.Read);
             TextWriterTraceListener textListener = new TextWriterTraceListener(fileStream);
             // The listener is named after the file path so the roll-over and tidy-up code can find
             // it by name.
@@ -519,7 +520,7 @@ namespace Telderix.Applications.Common
                 lock (TraceItMessageQueue)
                 {
                     // Have to make a copy of the string so that it isn't altered in the calling app's thread
-                    TraceItMessageQueue.Enqueue(new TraceItMessage(DateTime.Now, Thread.CurrentThread.ManagedThreadId, eventType, GetCaller(), string.Copy(message)));
+                    TraceItMessageQueue.Enqueue(new TraceItMessage(DateTime.Now, Thread.CurrentThread.ManagedThreadId, eventType, GetCaller(), string.Copy(message ?? string.Empty)));
                 }
 
                 // AutoResetEvent coalesces several Sets into one wake-up; the inner loop then
@@ -663,9 +664,9 @@ namespace Telderix.Applications.Common
                 DateTime deleteOlderThanThisDate = DateTime.Now.Subtract(howLongAgo);
 
                 // Matches files of this machine and application from any process, e.g.
-                // "PC1_Tool*.TraceIt".
+                // "PC1_Tool_*.TraceIt".
                 string wildCardSpec = string.Format(
-                        "{0}_{1}*.{2}",
+                        "{0}_{1}_*.{2}",
                         MachineName,
                         applicationName,
                         "TraceIt");

@@ -48,6 +48,28 @@ namespace Telderix.Applications.Common.Tests
                 Assert.Equal(SqlDbType.Char, columns["token"].DataType);
                 Assert.Equal(32, columns["token"].CharacterMaximumLength);
                 Assert.False(columns["token"].IsNullable);
+
+                // numeric and sql_variant map to their types; a type with no mapping gives no
+                // details rather than a part of them.
+                string table = "Typed" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                using (var connection = new SqlConnection(ConnectionString))
+                using (var command = new SqlCommand("CREATE TABLE [" + table + "] (Amount numeric(10, 2) NOT NULL, Tag sql_variant NULL); " +
+                    "CREATE TABLE [" + table + "Place] (Id int NOT NULL, Place geography NULL)", connection))
+                {
+                    connection.Open();
+                    command.ExecuteNonQuery();
+                }
+
+                columns = schema.GetColumnDetails(table);
+                Assert.Equal(SqlDbType.Decimal, columns["amount"].DataType);
+                Assert.Equal(SqlDbType.Variant, columns["tag"].DataType);
+                Assert.Null(schema.GetColumnDetails(table + "Place"));
+            }
+
+            // A server that cannot be reached gives no details either.
+            using (var schema = new GetTableSchemaDetails("Data Source=127.0.0.1," + LibraryFixture.FreePort() + ";User ID=sa;Password=x;Connect Timeout=2"))
+            {
+                Assert.Null(schema.GetColumnDetails("ExternalFiles"));
             }
         }
 
@@ -159,8 +181,13 @@ namespace Telderix.Applications.Common.Tests
             once.BeginAttempt();
             Assert.False(once.ShouldAttempt());
 
-            // Attempts are cut so that the last back-off stays within 40 seconds.
+            // Attempts are cut so that the last back-off stays within 40 seconds, however many are
+            // asked for; a long interval is cut instead.
             Assert.Equal(8, new RetryManager(10, 100).MaxAttempts);
+            Assert.Equal(8, new RetryManager(32).MaxAttempts);
+            var slow = new RetryManager(3, RetryManager.MAXIMUM_RETRY_INTERVAL);
+            Assert.Equal(3, slow.MaxAttempts);
+            Assert.Equal(RetryManager.MAXIMUM_RETRY_INTERVAL >> 3, slow.RetryInterval);
         }
     }
 }

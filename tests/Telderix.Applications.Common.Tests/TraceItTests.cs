@@ -28,6 +28,7 @@ namespace Telderix.Applications.Common.Tests
                 TraceIt.Singleton.TraceMessage += m => { lock (seen) { seen.Add(m); } };
                 TraceIt.Singleton.Level = SourceLevels.Warning;
                 TraceIt.Singleton.LogInfo("below the level");
+                TraceIt.Singleton.LogInfo((string)null);
                 TraceIt.Singleton.LogWarn("kept {0}", 1);
                 TraceIt.Singleton.LogError("last");
                 Isolated.WaitFor(() => { lock (seen) { return seen.Count == 2; } });
