@@ -16,8 +16,8 @@ namespace Telderix.Applications.Common
         private const int MIN_LINES_IN_FILE = 10000;
         private const string TRACEIT_CONSOLE_TRACE_LISTENER = "TraceItConsoleTraceListener";
         private const string TRACEIT_SQL_TRACE_LISTENER = "TraceItSqlTraceListener";
-        private const char CarriageReturn = '\n';
-        private const char LineFeed = '\r';
+        private const char CarriageReturn = '\r';
+        private const char LineFeed = '\n';
 
         private static readonly string MachineName = Environment.MachineName;
         private static readonly string ProcessId = Process.GetCurrentProcess().Id.ToString();
@@ -160,7 +160,7 @@ namespace Telderix.Applications.Common
             TraceToSql = false;
         }
 
-        private static int maximumLinesInFile = 200000;
+        private static int maximumLinesInFile = DEFAULT_MAX_LINES_IN_FILE;
         public static int MaximumLinesInFile
         {
             get
@@ -704,8 +704,7 @@ namespace Telderix.Applications.Common
         {
             // The day-first date with ten-thousandths of a second keeps entries that arrive close
             // together in order when read.
-            string close = message.timestamp.ToString("dd/MM/yyyy-HH:mm:ss.ffff");
-            return string.Format("{0} {1}", close, message.threadId.ToString("000000"));
+            return string.Format("{0} {1}", message.timestamp.ToString("dd/MM/yyyy-HH:mm:ss.ffff"), message.threadId.ToString("000000"));
         }
 
         /// <summary>
