@@ -857,27 +857,27 @@ namespace Telderix.Applications.Common
 
             // Drive sizes use powers of 1000 (the onDisk case), and other sizes use powers of
             // 1024. The four entries must stay in KB, MB, GB, TB order, because the tests below
-            // index them from 3 down to 0.
+            // index them by DataSize.
             long[] limits = (onDisk) ? metric : binary;
 
             // Each tier is tested with a strict "greater than" and integer division, so the result
             // is truncated. With onDisk set, 1,500,000 gives "1 MB", and exactly 1,000 gives
             // "1,000 Bytes".
-            if (value > limits[3])
+            if (value > limits[(int)DataSize.OneTB])
             {
-                result = string.Format("{0} TB", (value / limits[3]).ToString("#,##0"));
+                result = string.Format("{0} TB", (value / limits[(int)DataSize.OneTB]).ToString("#,##0"));
             }
-            else if (value > limits[2])
+            else if (value > limits[(int)DataSize.OneGB])
             {
-                result = string.Format("{0} GB", (value / limits[2]).ToString("#,##0"));
+                result = string.Format("{0} GB", (value / limits[(int)DataSize.OneGB]).ToString("#,##0"));
             }
-            else if (value > limits[1])
+            else if (value > limits[(int)DataSize.OneMB])
             {
-                result = string.Format("{0} MB", (value / limits[1]).ToString("#,##0"));
+                result = string.Format("{0} MB", (value / limits[(int)DataSize.OneMB]).ToString("#,##0"));
             }
-            else if (value > limits[0])
+            else if (value > limits[(int)DataSize.OneKB])
             {
-                result = string.Format("{0} KB", (value / limits[0]).ToString("#,##0"));
+                result = string.Format("{0} KB", (value / limits[(int)DataSize.OneKB]).ToString("#,##0"));
             }
             else
             {
