@@ -103,41 +103,36 @@ namespace Telderix.Applications.Common
             latitude = toRad(latitude);
             longitude = toRad(longitude);
 
-            // Projected co-ordinates
-            double nBand = a, eBand = b;
-
             // projection parameters
             double f0 = 0.9996012717;
             // These are the same true origin as the constants above, given in degrees. Here f0 has
             // one more digit.
             double phi0 = toRad(49), lambda0 = toRad(-2);
-            double nOffset = n0, eOffset = e0;
 
             // Derived constants
-            double ee2 = 1 - (eBand * eBand) / (nBand * nBand);
             // x recomputes n from the axes. m is the meridional arc from phi0 to the latitude, and
             // i adds the false northing.
-            double x = (nBand - eBand) / (nBand + eBand);
+            double x = (a - b) / (a + b);
             double x2 = x * x;
             double x3 = x * x * x;
             double cos = Math.Cos(latitude);
             double sin = Math.Sin(latitude);
-            double v = nBand * f0 * (1 / Math.Sqrt(1 - ee2 * sin * sin));
-            double rho = nBand * f0 * (1 - ee2) * (1 / Math.Pow(1 - ee2 * sin * sin, 1.5));
+            double v = a * f0 * (1 / Math.Sqrt(1 - e2 * sin * sin));
+            double rho = a * f0 * (1 - e2) * (1 / Math.Pow(1 - e2 * sin * sin, 1.5));
             double eta2 = (v / rho) - 1;
 
             double ma = (1 + x + ((5.0 / 4) * x2) + ((5.0 / 4) * x3)) * (latitude - phi0);
             double mb = ((3 * x) + (3 * x * x) + ((21.0 / 8) * x3)) * Math.Sin(latitude - phi0) * Math.Cos(latitude + phi0);
             double mc = ((15.0 / 8) * x2 + (15.0 / 8) * x3) * Math.Sin(2 * (latitude - phi0)) * Math.Cos(2 * (latitude + phi0));
             double md = (35.0 / 24) * x3 * Math.Sin(3 * (latitude - phi0)) * Math.Cos(3 * (latitude + phi0));
-            double m = eBand * f0 * (ma - mb + mc - md); // meridional arc
+            double m = b * f0 * (ma - mb + mc - md); // meridional arc
 
             double cosn = cos * cos * cos;
             double cos2n = cosn * cos * cos;
             double tan2 = Math.Tan(latitude) * Math.Tan(latitude);
             double tan4 = tan2 * tan2;
 
-            double i = m + nOffset;
+            double i = m + n0;
             double ii = (v / 2) * sin * cos;
             double iii = (v / 24) * sin * cosn * (5 - tan2 + 9 * eta2);
             double iiia = (v / 720) * sin * cos2n * (61 - 58 * tan2 + tan4);
@@ -155,7 +150,7 @@ namespace Telderix.Applications.Common
             double northings = i + (ii * dLong2) + (iii * dLong4) + (iiia * dLong6);
             // The result order is northings first, then eastings, matching the NorthingsEastings
             // constructor.
-            double eastings = eOffset + iv * dLong + v2 * dLong3 + vi * dLong5;
+            double eastings = e0 + iv * dLong + v2 * dLong3 + vi * dLong5;
 
             return new NorthingsEastings(northings, eastings);
         }
