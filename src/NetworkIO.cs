@@ -139,10 +139,10 @@ namespace Telderix.Applications.Common
 
             try
             {
-                string _header = string.Format(headerLength, payload.Length);
-                string _message = string.Format(@"{0}{1}", _header, payload);
-                byte[] _contentAsByteArray = Encoding.ASCII.GetBytes(_message);
-                theStream.Write(_contentAsByteArray, 0, _contentAsByteArray.Length);
+                string header = string.Format(headerLength, payload.Length);
+                string message = string.Format(@"{0}{1}", header, payload);
+                byte[] contentAsByteArray = Encoding.ASCII.GetBytes(message);
+                theStream.Write(contentAsByteArray, 0, contentAsByteArray.Length);
             }
             catch (System.IO.IOException ioe)
             {

@@ -138,44 +138,44 @@ namespace Telderix.Applications.Common
 
         public bool WasDeadlocked(SqlException ex)
         {
-            bool flag = false;
+            bool deadlocked = false;
             foreach (SqlError error in ex.Errors)
             {
                 if (error.Number == DEADLOCK) // deadlock
                 {
-                    flag = true;
+                    deadlocked = true;
                     break;
                 }
             }
 
-            return flag;
+            return deadlocked;
         }
 
         public bool WasTimeout(SqlException ex)
         {            
-            bool flag = ex.Number == -2;
+            bool timedOut = ex.Number == -2;
             
             foreach (SqlError error in ex.Errors)
             {
                 if (this.timeoutErrorCodes.Contains(error.Number)) // timeout
                 {
-                    flag = true;
+                    timedOut = true;
                     break;
                 }
             }
 
-            return flag;
+            return timedOut;
         }
 
         public bool WasDeadlockedOrTimeout(SqlException ex)
         {
-            bool flag = false;
+            bool deadlockedOrTimedOut = false;
             if (this.WasDeadlocked(ex) || this.WasTimeout(ex))
             {
-                flag = true;
+                deadlockedOrTimedOut = true;
             }
 
-            return flag;
+            return deadlockedOrTimedOut;
         }
 
         private void ValidateAndAdjustParameters()

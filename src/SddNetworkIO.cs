@@ -16,8 +16,8 @@ namespace Telderix.Applications.Common {
         }
 
         public Sdd ReadSdd() {
-            string temp = null;
-            return ReadSdd(ref temp);
+            string errorText = null;
+            return ReadSdd(ref errorText);
         }
 
         /// <summary>
@@ -29,13 +29,13 @@ namespace Telderix.Applications.Common {
             Sdd sdd;
 
             // Get the length of the stream.
-            byte[] lgthHdr = new byte[HEADER_LENGTH];
-            int totBytesRead = 0;
+            byte[] lengthHeader = new byte[HEADER_LENGTH];
+            int totalBytesRead = 0;
 
             try {
                 int bytesRead;
-                while (totBytesRead != lgthHdr.Length) {
-                    bytesRead = theStream.Read(lgthHdr, totBytesRead, lgthHdr.Length - totBytesRead);
+                while (totalBytesRead != lengthHeader.Length) {
+                    bytesRead = theStream.Read(lengthHeader, totalBytesRead, lengthHeader.Length - totalBytesRead);
 
                     // bytesRead is 0 when the client closes the connection.
                     if (bytesRead == 0) {
@@ -49,20 +49,20 @@ namespace Telderix.Applications.Common {
                         return null;
                     }
 
-                    totBytesRead = totBytesRead + bytesRead;
+                    totalBytesRead = totalBytesRead + bytesRead;
                 }
 
-                String lgth = Encoding.ASCII.GetString(lgthHdr, 0, lgthHdr.Length);
-                int hgLgth = int.Parse(lgth);
+                String lengthText = Encoding.ASCII.GetString(lengthHeader, 0, lengthHeader.Length);
+                int packetLength = int.Parse(lengthText);
 
                 byte[] sddBuffer;
 
                 // Read the packet in chunks so that memory grows only with the data actually received.
-                byte[] chunk = new byte[Math.Min(hgLgth, READ_CHUNK_SIZE)];
+                byte[] chunk = new byte[Math.Min(packetLength, READ_CHUNK_SIZE)];
                 using (System.IO.MemoryStream received = new System.IO.MemoryStream()) {
-                    totBytesRead = 0;
-                    while (totBytesRead != hgLgth) {
-                        bytesRead = theStream.Read(chunk, 0, Math.Min(chunk.Length, hgLgth - totBytesRead));
+                    totalBytesRead = 0;
+                    while (totalBytesRead != packetLength) {
+                        bytesRead = theStream.Read(chunk, 0, Math.Min(chunk.Length, packetLength - totalBytesRead));
                         // bytesRead is 0 when the client closes the connection.
                         if (bytesRead == 0) {
                             if (errorText == null) {
@@ -76,7 +76,7 @@ namespace Telderix.Applications.Common {
                         }
 
                         received.Write(chunk, 0, bytesRead);
-                        totBytesRead = totBytesRead + bytesRead;
+                        totalBytesRead = totalBytesRead + bytesRead;
                     }
 
                     sddBuffer = received.ToArray();
@@ -120,11 +120,11 @@ namespace Telderix.Applications.Common {
 
             try {
                 byte[] packet = Sdd.ToBuffer(sdd);
-                int hgLgth = packet.Length;
+                int packetLength = packet.Length;
                 // Convert into a byte stream
-                string temp = String.Format(hdrLength, hgLgth);
-                byte[] hdr = Encoding.ASCII.GetBytes(temp);
-                theStream.Write(hdr, 0, hdr.Length);
+                string header = String.Format(hdrLength, packetLength);
+                byte[] headerBytes = Encoding.ASCII.GetBytes(header);
+                theStream.Write(headerBytes, 0, headerBytes.Length);
                 theStream.Write(packet, 0, packet.Length);
             } catch (System.IO.IOException e) {
                 ret = false;

@@ -47,7 +47,7 @@ namespace Telderix.Applications.Common
         private Queue<LoggerMessage> LoggerMessageQueue = new Queue<LoggerMessage>();
         private Thread worker;
         private AutoResetEvent workToDoEvent = new AutoResetEvent(false);
-        private XmlLoggerDelegate ap;
+        private XmlLoggerDelegate logMessageHandlers;
         private bool       shutdown;
 
         private bool logXml;
@@ -88,22 +88,22 @@ namespace Telderix.Applications.Common
             // without taking a lock.
             add
             {
-                XmlLoggerDelegate apOld, apFinal;
+                XmlLoggerDelegate oldHandlers, newHandlers;
                 do
                 {
-                    apOld   = this.ap;
-                    apFinal = (XmlLoggerDelegate)Delegate.Combine(apOld, value);
-                } while (Interlocked.CompareExchange(ref this.ap, apFinal, apOld) != apOld);
+                    oldHandlers = this.logMessageHandlers;
+                    newHandlers = (XmlLoggerDelegate)Delegate.Combine(oldHandlers, value);
+                } while (Interlocked.CompareExchange(ref this.logMessageHandlers, newHandlers, oldHandlers) != oldHandlers);
             }
 
             remove
             {
-                XmlLoggerDelegate apOld, apFinal;
+                XmlLoggerDelegate oldHandlers, newHandlers;
                 do
                 {
-                    apOld   = this.ap;
-                    apFinal = (XmlLoggerDelegate)Delegate.Remove(apOld, value);
-                } while (Interlocked.CompareExchange(ref this.ap, apFinal, apOld) != apOld);
+                    oldHandlers = this.logMessageHandlers;
+                    newHandlers = (XmlLoggerDelegate)Delegate.Remove(oldHandlers, value);
+                } while (Interlocked.CompareExchange(ref this.logMessageHandlers, newHandlers, oldHandlers) != oldHandlers);
             }
         }
 
@@ -111,9 +111,9 @@ namespace Telderix.Applications.Common
         {
             // Handlers run on the worker thread; an exception from one lands in the catch below
             // and is logged as a write failure.
-            if (ap   != null)
+            if (logMessageHandlers != null)
             {
-                ap(message);
+                logMessageHandlers(message);
             }
         }
 
