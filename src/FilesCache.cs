@@ -745,7 +745,7 @@ namespace Telderix.Applications.Common
             byte[] indexRecord = this.indexReader.ReadBytes(INDEX_REC_SIZE);
 
             // get the binary values we stored
-            Int16 streamIndex = Convert.ToInt16(BitConverter.ToInt16(indexRecord, 0));
+            Int16 streamIndex = BitConverter.ToInt16(indexRecord, 0);
             // These field positions (0, 2, 10) must match the layout written in WriteIndexRecord.
             Int64 offset = BitConverter.ToInt64(indexRecord, 2);
             Int32 length = BitConverter.ToInt32(indexRecord, 10);

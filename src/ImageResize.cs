@@ -196,7 +196,7 @@ namespace Telderix.Applications.Common
                 //Percentage based Width
                 if (Width != 0)
                 {
-                    myWidth = (((double)image.Width * Width) / 100);
+                    myWidth = ((image.Width * Width) / 100);
                     if (PreserveAspectRatio == true)
                     {
                         myHeight = (myWidth * image.Height / image.Width);
@@ -206,7 +206,7 @@ namespace Telderix.Applications.Common
                 //Percentage based Height
                 if (Height != 0)
                 {
-                    myHeight = ((double)image.Height * Height) / 100;
+                    myHeight = (image.Height * Height) / 100;
                     if (PreserveAspectRatio == true)
                     {
                         myWidth = (myHeight * image.Width / image.Height);
@@ -391,7 +391,7 @@ namespace Telderix.Applications.Common
             Char[] chars = TagText.ToCharArray();
             int toEncode = enc.GetByteCount(chars, 0, chars.Length, true);
             byte[] bstr = new byte[toEncode];
-            int result = enc.GetBytes(chars, 0, chars.Length, bstr, 0, true);
+            enc.GetBytes(chars, 0, chars.Length, bstr, 0, true);
 
             // create property
             if (Bitmap.PropertyItems != null && Bitmap.PropertyItems.Length > 0)

@@ -39,7 +39,7 @@ namespace Telderix.Applications.Common {
             var hashA = GetHash(fileNameA);
             var hashB = GetHash(fileNameB);
 
-            return AreTheyEqual(hashA, hashB); ;
+            return AreTheyEqual(hashA, hashB);
         }
 
         public static bool? IsContentEqual(Stream streamA, Stream streamB) {
