@@ -18,8 +18,8 @@ namespace Telderix.Applications.Common
         /// </summary>
         private string fileNamePath;
         /// <summary>
-        /// Section names keep the case they had in the file. Lookups by the Get methods ignore
-        /// case, but the Write methods use the exact name.
+        /// Section names keep the case they had in the file. Lookups by the Get methods and
+        /// WritePrivateProfileString ignore case, but WritePrivateProfileSection uses the exact name.
         /// </summary>
         private Dictionary<string, Dictionary<string, string>> ini = new Dictionary<string, Dictionary<string, string>>();
 
